@@ -93,10 +93,10 @@ namespace UnityEngine
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             // A plain perspective from the camera's position looking along +z, with a 60 degree
-            // vertical field of view; the screen's origin is bottom-left and z is the depth.
+            // vertical field of view; the screen's origin is bottom-left and z is the depth. Points
+            // behind the camera come out mirrored, as in the engine.
             Vector3 eye = transform.position;
             float depth = position.z - eye.z;
-            if (depth <= 0f) return new Vector3(0f, 0f, depth);
             float focal = Screen.height * 0.5f / (float)Math.Tan(Math.PI / 6d);
             return new Vector3(Screen.width * 0.5f + (position.x - eye.x) / depth * focal, Screen.height * 0.5f + (position.y - eye.y) / depth * focal, depth);
         }
