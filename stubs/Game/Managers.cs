@@ -1,25 +1,27 @@
 // Stand-in for the game's own assembly (Assembly-CSharp): its managers, menus and screens, holding the
-// state that the host's part sets and the plug-in reads. Each sets Instance when it wakes. No game
-// code was used.
+// state that the host's part sets and the plug-in reads. No game code was used.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 
-public class GameManager : MonoBehaviour
+/// <summary>The game's single managers and menus, each of which sets Instance when it wakes.</summary>
+public abstract class Singleton<T> : MonoBehaviour where T : Singleton<T>
 {
-    public static GameManager Instance;
+    public static T Instance;
 
-    private void Awake()
+    protected virtual void Awake()
     {
-        Instance = this;
+        Instance = (T)this;
     }
 }
 
-public class InputManager : MonoBehaviour
+public class GameManager : Singleton<GameManager>
 {
-    public static InputManager Instance;
+}
 
+public class InputManager : Singleton<InputManager>
+{
     public enum InputState
     {
         Gameplay,
@@ -33,60 +35,30 @@ public class InputManager : MonoBehaviour
     {
         CurrentInputState = state;
     }
-
-    private void Awake()
-    {
-        Instance = this;
-    }
 }
 
-public class ShopMenu : MonoBehaviour
+public class ShopMenu : Singleton<ShopMenu>
 {
-    public static ShopMenu Instance;
     public bool IsOpen { get; set; }
-
-    private void Awake()
-    {
-        Instance = this;
-    }
 }
 
-public class CharacterSelectionScreen : MonoBehaviour
+public class CharacterSelectionScreen : Singleton<CharacterSelectionScreen>
 {
-    public static CharacterSelectionScreen Instance;
     public bool IsOpen { get; set; }
-
-    private void Awake()
-    {
-        Instance = this;
-    }
 }
 
-public class GlobalMissionMenu : MonoBehaviour
+public class GlobalMissionMenu : Singleton<GlobalMissionMenu>
 {
-    public static GlobalMissionMenu Instance;
     public bool IsOpen { get; set; }
-
-    private void Awake()
-    {
-        Instance = this;
-    }
 }
 
-public class RogueLikeUpgradeMenu : MonoBehaviour
+public class RogueLikeUpgradeMenu : Singleton<RogueLikeUpgradeMenu>
 {
-    public static RogueLikeUpgradeMenu Instance;
     public bool IsOpen { get; set; }
-
-    private void Awake()
-    {
-        Instance = this;
-    }
 }
 
-public class InventoryScreen : MonoBehaviour
+public class InventoryScreen : Singleton<InventoryScreen>
 {
-    public static InventoryScreen Instance;
     private VisualElement inventoryScreen;
 
     public void Open()
@@ -94,9 +66,9 @@ public class InventoryScreen : MonoBehaviour
         inventoryScreen.style.display = DisplayStyle.Flex;
     }
 
-    private void Awake()
+    protected override void Awake()
     {
-        Instance = this;
+        base.Awake();
         inventoryScreen = new VisualElement();
         inventoryScreen.style.display = DisplayStyle.None;
     }
@@ -104,6 +76,7 @@ public class InventoryScreen : MonoBehaviour
 
 public class LoadingScreen : MonoBehaviour
 {
+    // A field of its own, not a property: the plug-in reads it by reflection.
     public static LoadingScreen Instance;
     private VisualElement _loadingScreenElement;
 
@@ -122,24 +95,18 @@ public class LoadingScreen : MonoBehaviour
 
     private void OnDestroy()
     {
-        // Instance is a plain field, read without the engine's null check for destroyed objects.
+        // Instance is read without the engine's null check for destroyed objects.
         if (Instance == this) Instance = null;
     }
 }
 
-public class PlayerArchetypeManager : MonoBehaviour
+public class PlayerArchetypeManager : Singleton<PlayerArchetypeManager>
 {
-    public static PlayerArchetypeManager Instance;
     public List<PlayerArchetypeSO> archetypes = new List<PlayerArchetypeSO>();
 
     public PlayerArchetypeSO GetPlayerArchetype(PlayerClass playerClass)
     {
         return archetypes.FirstOrDefault(archetype => archetype.PlayerClass == playerClass);
-    }
-
-    private void Awake()
-    {
-        Instance = this;
     }
 }
 
@@ -149,18 +116,12 @@ public class PlayerArchetypeSO : ScriptableObject
     public Sprite Icon;
 }
 
-public class RogueLikeUpgradeManager : MonoBehaviour
+public class RogueLikeUpgradeManager : Singleton<RogueLikeUpgradeManager>
 {
-    public static RogueLikeUpgradeManager Instance;
     public List<RogueLikeUpgradeSO> upgrades = new List<RogueLikeUpgradeSO>();
 
     public RogueLikeUpgradeSO GetUpgradeSOByID(string id)
     {
         return upgrades.FirstOrDefault(upgrade => upgrade.ID == id);
-    }
-
-    private void Awake()
-    {
-        Instance = this;
     }
 }

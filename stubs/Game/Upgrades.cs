@@ -79,8 +79,8 @@ public class QuickOutline : MonoBehaviour
 
     private void Awake()
     {
-        outlineMaskMaterial = new Material(Shader.Find("Custom/Outline Mask")) { name = "OutlineMask (Instance)" };
-        outlineFillMaterial = new Material(Shader.Find("Custom/Outline Fill")) { name = "OutlineFill (Instance)" };
+        outlineMaskMaterial = new Material(Shader.Find("Custom/Outline Mask"));
+        outlineFillMaterial = new Material(Shader.Find("Custom/Outline Fill"));
     }
 
     // While enabled, both materials are drawn after each renderer's own.

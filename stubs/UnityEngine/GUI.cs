@@ -18,7 +18,6 @@ namespace UnityEngine
 
     public enum TextClipping
     {
-        Overflow,
         Clip
     }
 

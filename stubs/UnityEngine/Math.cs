@@ -20,11 +20,6 @@ namespace UnityEngine
         }
 
         public static Color white => new Color(1f, 1f, 1f);
-
-        public override string ToString()
-        {
-            return "RGBA(" + r + ", " + g + ", " + b + ", " + a + ")";
-        }
     }
 
     public struct Vector2
@@ -105,13 +100,12 @@ namespace UnityEngine
     {
         public float m00;
         public float m11;
-        public float m22;
 
         public static Matrix4x4 identity => Scale(new Vector3(1f, 1f, 1f));
 
         public static Matrix4x4 Scale(Vector3 vector)
         {
-            return new Matrix4x4 { m00 = vector.x, m11 = vector.y, m22 = vector.z };
+            return new Matrix4x4 { m00 = vector.x, m11 = vector.y };
         }
     }
 
@@ -126,7 +120,7 @@ namespace UnityEngine
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
         public static float Min(float a, float b) => a < b ? a : b;
-        public static float Min(params float[] values) => values.Length == 0 ? 0f : System.Linq.Enumerable.Min(values);
+        public static float Min(params float[] values) => System.Linq.Enumerable.Min(values);
         public static float Max(float a, float b) => a > b ? a : b;
     }
 }

@@ -63,7 +63,7 @@ namespace UnityEngine
         public int width { get; }
         public int height { get; }
 
-        public static Texture2D whiteTexture => _white == null ? _white = new Texture2D(4, 4) { name = "white" } : _white;
+        public static Texture2D whiteTexture => _white == null ? _white = new Texture2D(4, 4) : _white;
     }
 
     public sealed class Sprite : Object
