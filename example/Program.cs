@@ -14,7 +14,7 @@ public static class Program
     public static void Main()
     {
         Host.BuildWorld();
-        Host.LoadPlugin();
+        BaseUnityPlugin plugin = Host.LoadPlugin();
         Host.Run(4);
         var shown = Print("Party panel", new List<Drawing>());
         Engine.Press(KeyCode.F8);
@@ -23,7 +23,7 @@ public static class Program
         Engine.Press(KeyCode.F7);
         Host.Run(1);
         Print("After F7: settings window", shown);
-        Console.WriteLine("Config file: " + System.IO.Path.Combine(Paths.ConfigPath, "community.stonewards.partyhud.cfg"));
+        Console.WriteLine("Config file: " + plugin.Config.ConfigFilePath);
     }
 
     // Prints what the last frame drew that the previous print did not show, a line per row on screen.
