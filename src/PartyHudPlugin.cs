@@ -1271,112 +1271,118 @@ namespace StonewardsPartyHUD
         {
             // Nothing is drawn or handled at all while a game menu or loading screen is up.
             if (Event.current == null || IsBlockingGameMenuOpen()) return;
-            if (_settingsOpen)
-            {
-                EnsureStyles();
-                DrawSettingsWindow();
-            }
-
-            bool repaint = Event.current.type == EventType.Repaint;
-            // Non-repaint events (mouse clicks) are only handled while the cursor is free and the
-            // game is in Gameplay or Downed state. This keeps clicks made during normal play with
-            // a locked cursor from hitting the HUD buttons. Repaint always goes through, so the
-            // panel still draws.
-            bool interactive = !_settingsOpen && Cursor.lockState == CursorLockMode.None && Cursor.visible;
-            InputManager input = InputManager.Instance;
-            bool inputAllows = interactive && input != null && (input.CurrentInputState == InputManager.InputState.Gameplay || input.CurrentInputState == InputManager.InputState.Downed);
-            // No roster means nothing is drawn at all. RefreshRoster clears _players on any
-            // failure, so an error hides the panel rather than showing stale rows.
-            if (!_enabled.Value || _players.Count == 0 || !NetworkClient.active || (!repaint && !inputAllows)) return;
-            EnsureStyles();
-
-            // Drawn before GUI.matrix is scaled, so name labels use raw screen pixels. Any earlier
-            // matrix change by the settings window has already been undone in its finally block.
-            if (repaint) DrawTeammatePlayerNames();
-
-            int downed = 0;
-            for (int index = 0; index < _players.Count; index++)
-                if (_players[index].IsDead) downed++;
-            float headerHeight = PartyHeaderHeight + (downed > 0 ? DownedHeaderExtraHeight : 0f);
-            // This height must match the order and row sizes used by DrawPanel, or rows spill past
-            // the frame. For example, 3 players with one downed, one companion, wall and king: 70
-            // + 9 + 3*67 + 8 + 38 + 66 + 66 = 458 units.
-            float height = headerHeight + _players.Count * RowHeight + FooterPadding;
-            if (_hasWall) height += WallRowHeight;
-            if (_hasKing) height += KingRowHeight;
-            for (int index = 0; index < _players.Count; index++)
-                if (_players[index].Companion != null) height += CompanionRowHeight;
-
-            // ReadabilityScale is clamped to 1.0 - 1.4 on its own, and the product is then clamped
-            // to 0.55 - 1.8. With the defaults this is 1.0 * 1.12 * 0.95 = 1.064.
-            float configuredScale = Mathf.Clamp(_scale.Value * Mathf.Clamp(_readabilityScale.Value, 1f, 1.4f) * PanelSizeBoost, 0.55f, 1.8f);
-            float localScale = _autoScaleToResolution.Value
-                ? Mathf.Min(Screen.width / ReferenceScreenWidth, Screen.height / ReferenceScreenHeight)
-                : 1f;
-            float scale = configuredScale * localScale;
-            float topOffset = Mathf.Max(0f, _topOffset.Value);
-            // Shrinks the scale until the whole panel fits inside the screen with an 8 px margin
-            // on every side. For example, at 1280x720 with auto scaling on, localScale is
-            // min(1280/1920, 720/1080) = 0.667, and the default configured scale 1.064 gives
-            // 0.709. A 458-unit tall panel then needs 325 px, which fits.
-            scale = Mathf.Min(scale, (Screen.width - 16f) / PanelWidth, (Screen.height - 16f) / height);
-            if (_autoScaleToResolution.Value)
-            {
-                float verticalClearance = _anchor.Value == PanelAnchor.TopLeft
-                    ? topOffset : Mathf.Max(0f, _bottomOffset.Value);
-                scale = Mathf.Min(scale, Mathf.Max(8f, Screen.height - verticalClearance - 8f) / height);
-            }
-            if (scale <= 0f) return;
-            _hudRenderedWidthPx = PanelWidth * scale;
-            _hudRenderedHeightPx = height * scale;
-
-            // GUI.matrix scales everything drawn after it, so all layout below is in unscaled
-            // virtual units. Pixel offsets from the config are divided by scale so they stay real
-            // screen pixels. For example, LeftOffset 8 at scale 0.5 becomes x = 16 virtual units,
-            // which is 8 px on screen.
-            float virtualWidth = Screen.width / scale;
-            float virtualHeight = Screen.height / scale;
-            float x = Mathf.Clamp(Mathf.Max(0f, _leftOffset.Value) / scale, 0f, Mathf.Max(0f, virtualWidth - PanelWidth));
-            float y = Mathf.Clamp(_anchor.Value == PanelAnchor.TopLeft
-                ? topOffset / scale
-                : virtualHeight - (Mathf.Max(0f, _bottomOffset.Value) / scale) - height, 0f, Mathf.Max(0f, virtualHeight - height));
-
-            Matrix4x4 previousMatrix = GUI.matrix;
-            Color previousColor = GUI.color;
+            // The HUD is drawn first and the settings window last, in a finally block so that it is
+            // drawn even when the HUD is not, because later drawing paints over earlier drawing.
             try
             {
-                GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
-                // The panel is drawn only on repaint, but the action buttons are called for every
-                // event so they can receive clicks.
-                if (repaint) DrawPanel(x, y, height, headerHeight, downed);
-                DrawHudActionButtons(x, y, scale, repaint, inputAllows, headerHeight);
-                if (repaint && _showBuilds && NetworkServer.active && NetworkClient.active && _enableBuildInspector.Value)
+                bool repaint = Event.current.type == EventType.Repaint;
+                // Non-repaint events (mouse clicks) are only handled while the cursor is free and the
+                // game is in Gameplay or Downed state. This keeps clicks made during normal play with
+                // a locked cursor from hitting the HUD buttons. Repaint always goes through, so the
+                // panel still draws.
+                bool interactive = !_settingsOpen && Cursor.lockState == CursorLockMode.None && Cursor.visible;
+                InputManager input = InputManager.Instance;
+                bool inputAllows = interactive && input != null && (input.CurrentInputState == InputManager.InputState.Gameplay || input.CurrentInputState == InputManager.InputState.Downed);
+                // No roster means nothing is drawn at all. RefreshRoster clears _players on any
+                // failure, so an error hides the panel rather than showing stale rows.
+                if (!_enabled.Value || _players.Count == 0 || !NetworkClient.active || (!repaint && !inputAllows)) return;
+                EnsureStyles();
+
+                // Drawn before GUI.matrix is scaled, so name labels use raw screen pixels.
+                if (repaint) DrawTeammatePlayerNames();
+
+                int downed = 0;
+                for (int index = 0; index < _players.Count; index++)
+                    if (_players[index].IsDead) downed++;
+                float headerHeight = PartyHeaderHeight + (downed > 0 ? DownedHeaderExtraHeight : 0f);
+                // This height must match the order and row sizes used by DrawPanel, or rows spill past
+                // the frame. For example, 3 players with one downed, one companion, wall and king: 70
+                // + 9 + 3*67 + 8 + 38 + 66 + 66 = 458 units.
+                float height = headerHeight + _players.Count * RowHeight + FooterPadding;
+                if (_hasWall) height += WallRowHeight;
+                if (_hasKing) height += KingRowHeight;
+                for (int index = 0; index < _players.Count; index++)
+                    if (_players[index].Companion != null) height += CompanionRowHeight;
+
+                // ReadabilityScale is clamped to 1.0 - 1.4 on its own, and the product is then clamped
+                // to 0.55 - 1.8. With the defaults this is 1.0 * 1.12 * 0.95 = 1.064.
+                float configuredScale = Mathf.Clamp(_scale.Value * Mathf.Clamp(_readabilityScale.Value, 1f, 1.4f) * PanelSizeBoost, 0.55f, 1.8f);
+                float localScale = _autoScaleToResolution.Value
+                    ? Mathf.Min(Screen.width / ReferenceScreenWidth, Screen.height / ReferenceScreenHeight)
+                    : 1f;
+                float scale = configuredScale * localScale;
+                float topOffset = Mathf.Max(0f, _topOffset.Value);
+                // Shrinks the scale until the whole panel fits inside the screen with an 8 px margin
+                // on every side. For example, at 1280x720 with auto scaling on, localScale is
+                // min(1280/1920, 720/1080) = 0.667, and the default configured scale 1.064 gives
+                // 0.709. A 458-unit tall panel then needs 325 px, which fits.
+                scale = Mathf.Min(scale, (Screen.width - 16f) / PanelWidth, (Screen.height - 16f) / height);
+                if (_autoScaleToResolution.Value)
                 {
-                    // Page content is allowed whatever fits under a window of at most 720 units,
-                    // after removing header and footer, but never less than 100 units.
-                    float maxAvailableContent = Mathf.Max(
-                        100f,
-                        Mathf.Min(BuildMaxWindowHeight, virtualHeight - 16f) - BuildHeaderHeight - BuildFooterHeight);
-                    List<BuildPageRange> pages = PaginateBuildRows(
-                        _buildPlayers.Count > 0 ? _buildPlayers[Mathf.Clamp(_buildPlayerIndex, 0, _buildPlayers.Count - 1)].Rows : null,
-                        maxAvailableContent);
-                    // _buildPage is only ever incremented by the hotkey, so it can run past the
-                    // end. It is clamped here against the real page count. PaginateBuildRows
-                    // always returns at least one page, so pages.Count - 1 is never negative.
-                    _buildPage = Mathf.Clamp(_buildPage, 0, pages.Count - 1);
-                    BuildPageRange page = pages[_buildPage];
-                    float buildHeight = Mathf.Max(250f, BuildHeaderHeight + page.ContentHeight + BuildFooterHeight);
-                    // Places the inspector 12 units right of the HUD. If that would cross the
-                    // right edge, it is pulled back so an 8-unit margin remains.
-                    float bx = Mathf.Clamp(x + PanelWidth + 12f, FooterPadding, Mathf.Max(FooterPadding, virtualWidth - BuildWindowWidth - FooterPadding));
-                    float by = Mathf.Clamp(y, FooterPadding, Mathf.Max(FooterPadding, virtualHeight - buildHeight - FooterPadding));
-                    DrawBuildInspector(bx, by, buildHeight, page, pages.Count);
+                    float verticalClearance = _anchor.Value == PanelAnchor.TopLeft
+                        ? topOffset : Mathf.Max(0f, _bottomOffset.Value);
+                    scale = Mathf.Min(scale, Mathf.Max(8f, Screen.height - verticalClearance - 8f) / height);
+                }
+                if (scale <= 0f) return;
+                _hudRenderedWidthPx = PanelWidth * scale;
+                _hudRenderedHeightPx = height * scale;
+
+                // GUI.matrix scales everything drawn after it, so all layout below is in unscaled
+                // virtual units. Pixel offsets from the config are divided by scale so they stay real
+                // screen pixels. For example, LeftOffset 8 at scale 0.5 becomes x = 16 virtual units,
+                // which is 8 px on screen.
+                float virtualWidth = Screen.width / scale;
+                float virtualHeight = Screen.height / scale;
+                float x = Mathf.Clamp(Mathf.Max(0f, _leftOffset.Value) / scale, 0f, Mathf.Max(0f, virtualWidth - PanelWidth));
+                float y = Mathf.Clamp(_anchor.Value == PanelAnchor.TopLeft
+                    ? topOffset / scale
+                    : virtualHeight - (Mathf.Max(0f, _bottomOffset.Value) / scale) - height, 0f, Mathf.Max(0f, virtualHeight - height));
+
+                Matrix4x4 previousMatrix = GUI.matrix;
+                Color previousColor = GUI.color;
+                try
+                {
+                    GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
+                    // The panel is drawn only on repaint, but the action buttons are called for every
+                    // event so they can receive clicks.
+                    if (repaint) DrawPanel(x, y, height, headerHeight, downed);
+                    DrawHudActionButtons(x, y, scale, repaint, inputAllows, headerHeight);
+                    if (repaint && _showBuilds && NetworkServer.active && NetworkClient.active && _enableBuildInspector.Value)
+                    {
+                        // Page content is allowed whatever fits under a window of at most 720 units,
+                        // after removing header and footer, but never less than 100 units.
+                        float maxAvailableContent = Mathf.Max(
+                            100f,
+                            Mathf.Min(BuildMaxWindowHeight, virtualHeight - 16f) - BuildHeaderHeight - BuildFooterHeight);
+                        List<BuildPageRange> pages = PaginateBuildRows(
+                            _buildPlayers.Count > 0 ? _buildPlayers[Mathf.Clamp(_buildPlayerIndex, 0, _buildPlayers.Count - 1)].Rows : null,
+                            maxAvailableContent);
+                        // _buildPage is only ever incremented by the hotkey, so it can run past the
+                        // end. It is clamped here against the real page count. PaginateBuildRows
+                        // always returns at least one page, so pages.Count - 1 is never negative.
+                        _buildPage = Mathf.Clamp(_buildPage, 0, pages.Count - 1);
+                        BuildPageRange page = pages[_buildPage];
+                        float buildHeight = Mathf.Max(250f, BuildHeaderHeight + page.ContentHeight + BuildFooterHeight);
+                        // Places the inspector 12 units right of the HUD. If that would cross the
+                        // right edge, it is pulled back so an 8-unit margin remains.
+                        float bx = Mathf.Clamp(x + PanelWidth + 12f, FooterPadding, Mathf.Max(FooterPadding, virtualWidth - BuildWindowWidth - FooterPadding));
+                        float by = Mathf.Clamp(y, FooterPadding, Mathf.Max(FooterPadding, virtualHeight - buildHeight - FooterPadding));
+                        DrawBuildInspector(bx, by, buildHeight, page, pages.Count);
+                    }
+                }
+                finally
+                {
+                    GUI.matrix = previousMatrix;
+                    GUI.color = previousColor;
                 }
             }
             finally
             {
-                GUI.matrix = previousMatrix;
-                GUI.color = previousColor;
+                if (_settingsOpen)
+                {
+                    EnsureStyles();
+                    DrawSettingsWindow();
+                }
             }
         }
 
@@ -1427,17 +1433,16 @@ namespace StonewardsPartyHUD
             string buildState = !_enableBuildInspector.Value ? "DISABLED" : host ? ShortcutLabel(_toggleBuildInspectorShortcut.Value) : "HOST ONLY";
             if (repaint)
             {
-                // Event.current.mousePosition is in native-resolution pixels, while
-                // the GUI matrix is scaled. Convert it before hit-testing this
-                // virtual-resolution panel button.
-                Vector2 mousePoint = Event.current.mousePosition / scale;
+                // Event.current.mousePosition is already given through the scaled GUI
+                // matrix, in the same virtual units as this panel button.
+                Vector2 mousePoint = Event.current.mousePosition;
                 DrawHudActionButton(settingsButton, "SETTINGS", ShortcutLabel(_toggleSettingsShortcut.Value), _settingsOpen, true, interactive && settingsButton.Contains(mousePoint));
                 DrawHudActionButton(buildsButton, "BUILDS", buildState, _showBuilds, buildAvailable, interactive && buildAvailable && buildsButton.Contains(mousePoint));
             }
             // Clicks count only on a left MouseDown while interaction is allowed. Use() consumes
             // the event so the game does not also act on it.
             if (!interactive || Event.current.type != EventType.MouseDown || Event.current.button != 0) return;
-            Vector2 point = Event.current.mousePosition / scale;
+            Vector2 point = Event.current.mousePosition;
             if (settingsButton.Contains(point))
             {
                 Event.current.Use();

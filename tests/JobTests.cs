@@ -163,6 +163,15 @@ public class JobTests : HostTest
         Assert.Equal(InputManager.InputState.Gameplay, InputManager.Instance.CurrentInputState);
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
         Assert.False(Cursor.visible);
+
+        // At a lower resolution the HUD is drawn scaled down, and its button still takes the click.
+        Cursor.lockState = CursorLockMode.None;
+        Cursor.visible = true;
+        Screen.width = 1280;
+        Screen.height = 720;
+        Host.Run(1);
+        Click("SETTINGS");
+        Assert.Contains("PARTY HUD SETTINGS", Texts());
     }
 
     [Fact]

@@ -85,8 +85,12 @@ namespace UnityEngine
     {
         public static Event current { get; internal set; }
 
+        // The press point in screen pixels. The engine hands it out through the inverse of GUI.matrix,
+        // in the units that the GUI draws in.
+        internal Vector2 ScreenMouse;
+
         public EventType type { get; set; }
-        public Vector2 mousePosition { get; set; }
+        public Vector2 mousePosition => new Vector2(ScreenMouse.x / GUI.matrix.m00, ScreenMouse.y / GUI.matrix.m11);
         public int button { get; set; }
         public KeyCode keyCode { get; set; }
         public EventModifiers modifiers { get; set; }
@@ -141,7 +145,7 @@ namespace UnityEngine
         /// <summary>Queues a left mouse press for the next frame at a screen point, top-left origin as GUI reads it.</summary>
         public static void Click(float x, float y)
         {
-            _queued.Add(new Event { type = EventType.MouseDown, mousePosition = new Vector2(x, y), button = 0 });
+            _queued.Add(new Event { type = EventType.MouseDown, ScreenMouse = new Vector2(x, y), button = 0 });
         }
 
         public static void Frame(float seconds = 0.25f)
@@ -156,12 +160,12 @@ namespace UnityEngine
 
             foreach (Event queued in _queued)
             {
-                if (queued.type == EventType.MouseDown) _mouse = queued.mousePosition;
-                else queued.mousePosition = _mouse;
+                if (queued.type == EventType.MouseDown) _mouse = queued.ScreenMouse;
+                else queued.ScreenMouse = _mouse;
                 Gui(behaviours, queued);
             }
             Drawn.Clear();
-            Gui(behaviours, new Event { type = EventType.Repaint, mousePosition = _mouse });
+            Gui(behaviours, new Event { type = EventType.Repaint, ScreenMouse = _mouse });
             _queued.Clear();
             _held.Clear();
             Input.Held.Clear();

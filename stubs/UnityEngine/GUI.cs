@@ -110,7 +110,7 @@ namespace UnityEngine
 
         public static void Label(Rect position, GUIContent content, GUIStyle style)
         {
-            if (!string.IsNullOrEmpty(content.tooltip) && position.Contains(Mouse())) tooltip = content.tooltip;
+            if (!string.IsNullOrEmpty(content.tooltip) && position.Contains(Event.current.mousePosition)) tooltip = content.tooltip;
             Record(position, content.text, style.normal.textColor, null, style);
         }
 
@@ -128,7 +128,7 @@ namespace UnityEngine
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb)
         {
             if (!Pressed(position)) return value;
-            return leftValue + (rightValue - leftValue) * Mathf.Clamp01((Mouse().x - position.x) / position.width);
+            return leftValue + (rightValue - leftValue) * Mathf.Clamp01((Event.current.mousePosition.x - position.x) / position.width);
         }
 
         public static void DrawTexture(Rect position, Texture2D image)
@@ -145,16 +145,9 @@ namespace UnityEngine
         private static bool Pressed(Rect position)
         {
             Event e = Event.current;
-            if (e.type != EventType.MouseDown || e.button != 0 || !position.Contains(Mouse())) return false;
+            if (e.type != EventType.MouseDown || e.button != 0 || !position.Contains(Event.current.mousePosition)) return false;
             e.Use();
             return true;
-        }
-
-        // The mouse in the GUI's own units: the screen point through the inverse of GUI.matrix.
-        private static Vector2 Mouse()
-        {
-            Vector2 point = Event.current.mousePosition;
-            return new Vector2(point.x / matrix.m00, point.y / matrix.m11);
         }
 
         private static void Record(Rect position, string text, Color tint, Texture2D texture, GUIStyle style)
