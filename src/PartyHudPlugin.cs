@@ -1346,7 +1346,7 @@ namespace StonewardsPartyHUD
                     // The panel is drawn only on repaint, but the action buttons are called for every
                     // event so they can receive clicks.
                     if (repaint) DrawPanel(x, y, height, headerHeight, downed);
-                    DrawHudActionButtons(x, y, scale, repaint, inputAllows, headerHeight);
+                    DrawHudActionButtons(x, y, repaint, inputAllows, headerHeight);
                     if (repaint && _showBuilds && NetworkServer.active && NetworkClient.active && _enableBuildInspector.Value)
                     {
                         // Page content is allowed whatever fits under a window of at most 720 units,
@@ -1421,7 +1421,7 @@ namespace StonewardsPartyHUD
         }
 
 
-        private void DrawHudActionButtons(float x, float y, float scale, bool repaint, bool interactive, float headerHeight)
+        private void DrawHudActionButtons(float x, float y, bool repaint, bool interactive, float headerHeight)
         {
             // The two buttons sit on the last line of the header, 8 units above the first player
             // row.

@@ -145,7 +145,7 @@ namespace UnityEngine
         private static bool Pressed(Rect position)
         {
             Event e = Event.current;
-            if (e.type != EventType.MouseDown || e.button != 0 || !position.Contains(Event.current.mousePosition)) return false;
+            if (e.type != EventType.MouseDown || e.button != 0 || !position.Contains(e.mousePosition)) return false;
             e.Use();
             return true;
         }
