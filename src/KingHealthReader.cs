@@ -1,19 +1,18 @@
-using BepInEx;
-using Mirror;
 using System;
 using System.Globalization;
+using System.Reflection;
 using UnityEngine;
 
 namespace StonewardsPartyHUD
 {
     internal sealed class KingHealthReader
     {
-        private static readonly System.Reflection.BindingFlags MemberFlags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+        private static readonly BindingFlags MemberFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         private static readonly string[] CurrentNames = { "NetworkcurrentHealth", "CurrentHealth", "currentHealth", "GetCurrentHealth", "Health", "health", "HP" };
         private static readonly string[] MaximumNames = { "NetworkcurrentMaxHealth", "CurrentMaxHealth", "GetCurrentMaxHealth", "MaxHealth", "maxHealth", "GetMaxHealth", "MaximumHealth", "maxHP", "MaxHP" };
         private MonoBehaviour _source;
-        private System.Reflection.MemberInfo _currentMember;
-        private System.Reflection.MemberInfo _maximumMember;
+        private MemberInfo _currentMember;
+        private MemberInfo _maximumMember;
         private float _nextLookup;
 
         public string SourceDescription => _source == null
@@ -134,7 +133,7 @@ namespace StonewardsPartyHUD
             return false;
         }
 
-        private static System.Reflection.MemberInfo FindNumberMember(Type type, string[] names)
+        private static MemberInfo FindNumberMember(Type type, string[] names)
         {
             // Earlier names win over later ones. A name is tried on every base type before the
             // next name is tried.
@@ -144,7 +143,7 @@ namespace StonewardsPartyHUD
                 {
                     // Searching each type with DeclaredOnly also finds private members declared on
                     // base classes.
-                    var declaredFlags = MemberFlags | System.Reflection.BindingFlags.DeclaredOnly;
+                    var declaredFlags = MemberFlags | BindingFlags.DeclaredOnly;
                     var property = search.GetProperty(name, declaredFlags);
                     if (property != null && property.GetIndexParameters().Length == 0) return property;
                     var field = search.GetField(name, declaredFlags);
@@ -157,19 +156,19 @@ namespace StonewardsPartyHUD
             return null;
         }
 
-        private static bool TryReadNumber(object source, System.Reflection.MemberInfo member, out float value)
+        private static bool TryReadNumber(object source, MemberInfo member, out float value)
         {
             value = 0f;
             object raw;
-            if (member is System.Reflection.PropertyInfo property)
+            if (member is PropertyInfo property)
             {
                 raw = property.GetValue(source, null);
             }
-            else if (member is System.Reflection.FieldInfo field)
+            else if (member is FieldInfo field)
             {
                 raw = field.GetValue(source);
             }
-            else if (member is System.Reflection.MethodInfo method)
+            else if (member is MethodInfo method)
             {
                 raw = method.Invoke(source, null);
             }
