@@ -641,7 +641,7 @@ namespace StonewardsPartyHUD
 
                 // Ping is only shown on a listen host, because only the server side holds a
                 // connection to each client.
-                bool showedHostPing = _showHostPing.Value && NetworkServer.active && NetworkClient.active;
+                bool showHostPing = _showHostPing.Value && NetworkServer.active && NetworkClient.active;
                 int remotePlayers = 0;
                 int serverConnections = 0;
                 int pingsRead = 0;
@@ -660,11 +660,11 @@ namespace StonewardsPartyHUD
                         Badge = ClassBadge(cls),
                         ClassIcon = FindClassIcon(player, cls),
                         Accent = ClassColor(cls),
-                        ShowHostPing = showedHostPing,
-                        IsLocalHost = showedHostPing && player.isLocalPlayer
+                        ShowHostPing = showHostPing,
+                        IsLocalHost = showHostPing && player.isLocalPlayer
                     };
 
-                    if (showedHostPing && !entry.IsLocalHost)
+                    if (showHostPing && !entry.IsLocalHost)
                     {
                         remotePlayers++;
                         // Counted only for the diagnostic log below; a null connection simply
@@ -728,7 +728,7 @@ namespace StonewardsPartyHUD
                 // Logged at most every 20 s, and only when at least one remote player is present
                 // and no ping at all could be read. Rows without a sample show "--" rather than an
                 // estimate.
-                if (showedHostPing && remotePlayers > 0 && pingsRead == 0 && Time.unscaledTime >= _nextPingDiagnostic)
+                if (showHostPing && remotePlayers > 0 && pingsRead == 0 && Time.unscaledTime >= _nextPingDiagnostic)
                 {
                     _nextPingDiagnostic = Time.unscaledTime + 20f;
                     Logger.LogWarning("Host RTT unavailable: remotePlayers=" + remotePlayers +
