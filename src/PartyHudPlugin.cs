@@ -1307,13 +1307,13 @@ namespace StonewardsPartyHUD
                 // ReadabilityScale is clamped to 1.0 - 1.4 on its own, and the product is then clamped
                 // to 0.55 - 1.8. With the defaults this is 1.0 * 1.12 * 0.95 = 1.064.
                 float configuredScale = Mathf.Clamp(_scale.Value * Mathf.Clamp(_readabilityScale.Value, 1f, 1.4f) * PanelSizeBoost, 0.55f, 1.8f);
-                float localScale = _autoScaleToResolution.Value
+                float resolutionScale = _autoScaleToResolution.Value
                     ? Mathf.Min(Screen.width / ReferenceScreenWidth, Screen.height / ReferenceScreenHeight)
                     : 1f;
-                float scale = configuredScale * localScale;
+                float scale = configuredScale * resolutionScale;
                 float topOffset = Mathf.Max(0f, _topOffset.Value);
                 // Shrinks the scale until the whole panel fits inside the screen with an 8 px margin
-                // on every side. For example, at 1280x720 with auto scaling on, localScale is
+                // on every side. For example, at 1280x720 with auto scaling on, resolutionScale is
                 // min(1280/1920, 720/1080) = 0.667, and the default configured scale 1.064 gives
                 // 0.709. A 458-unit tall panel then needs 325 px, which fits.
                 scale = Mathf.Min(scale, (Screen.width - 16f) / PanelWidth, (Screen.height - 16f) / height);
