@@ -1884,7 +1884,7 @@ namespace StonewardsPartyHUD
 
         private void DrawBuildItem(float x, float rowY, BuildItemEntry item, int visibleIndex)
         {
-            if (visibleIndex % 2 == 1) Fill(new Rect(x + 11f, rowY, BuildWindowWidth - 22f, 38f), new Color(0.3f, 0.33f, 0.39f, 0.14f));
+            if (visibleIndex % 2 == 1) Fill(new Rect(x + 11f, rowY, BuildWindowWidth - 22f, BuildItemRowHeight), new Color(0.3f, 0.33f, 0.39f, 0.14f));
             Fill(new Rect(x + 15f, rowY + 6f, 3f, 26f), PanelFrame);
             Fill(new Rect(x + 24f, rowY + 4f, 30f, 30f), SlotBackground);
             if (!DrawClassIcon(item.Icon, new Rect(x + 27f, rowY + 7f, 24f, 24f))) Fill(new Rect(x + 33f, rowY + 13f, 12f, 12f), PanelFrame);
