@@ -2089,19 +2089,19 @@ namespace StonewardsPartyHUD
         {
             if (_nativeUiFont != null || Time.unscaledTime < _nextNativeFontLookup) return;
             _nextNativeFontLookup = Time.unscaledTime + 8f;
-            Font jersey10 = null;
-            Font jersey102 = null;
+            Font jersey10Regular = null;
+            Font jersey10Regular2 = null;
             Font[] fonts = Resources.FindObjectsOfTypeAll<Font>();
             for (int index = 0; index < fonts.Length; index++)
             {
                 Font font = fonts[index];
                 if (font == null) continue;
-                if (font.name == "Jersey10-Regular") jersey10 = font;
-                else if (font.name == "Jersey10-Regular2") jersey102 = font;
+                if (font.name == "Jersey10-Regular") jersey10Regular = font;
+                else if (font.name == "Jersey10-Regular2") jersey10Regular2 = font;
             }
             // "Jersey10-Regular" is preferred over "Jersey10-Regular2" when both are loaded. Once
             // found, the font is applied once and never looked up again.
-            _nativeUiFont = jersey10 != null ? jersey10 : jersey102;
+            _nativeUiFont = jersey10Regular != null ? jersey10Regular : jersey10Regular2;
             if (_nativeUiFont == null) return;
 
             // _worldNameStyle is not in this list, so the in-world name labels keep the default
