@@ -32,11 +32,6 @@ namespace UnityEngine
             this.x = x;
             this.y = y;
         }
-
-        public static Vector2 operator /(Vector2 value, float divisor)
-        {
-            return new Vector2(value.x / divisor, value.y / divisor);
-        }
     }
 
     public struct Vector3
